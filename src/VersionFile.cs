@@ -1,0 +1,16 @@
+using System.Windows.Forms;
+using System.IO.Compression;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+using Microsoft.Win32;
+using System.Management;
+
+namespace MonitorAlign {
+  /// <summary>
+  /// Serialized under the JSON key "windows", whatever the field is named.
+  /// </summary>
+  [DataContract]
+  internal sealed class VersionFile {
+    [DataMember(Name = "windows")] public VersionEntry Windows;
+  }
+}
