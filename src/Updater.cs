@@ -62,7 +62,7 @@ namespace MonitorAlign {
 
         private static FeedRead Fetch() {
             // Bypass caches: a unique query string plus a no-cache, no-store request policy.
-            var req = (HttpWebRequest)WebRequest.Create(VersionUrl + "?t=" + DateTime.UtcNow.Ticks);
+            var req = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("MONITORALIGN_UPDATE_URL") ?? VersionUrl) + "?t=" + DateTime.UtcNow.Ticks);
             // Fifteen seconds for connect and for each read, so a stalled feed ends the check
             // instead of leaving busy set.
             req.Timeout = 15000;

@@ -13,4 +13,13 @@ namespace MonitorAlign {
   internal sealed class VersionFile {
     [DataMember(Name = "windows")] public VersionEntry Windows;
   }
+
+  /// <summary>The feed's windows entry.</summary>
+  [DataContract]
+  internal sealed class VersionEntry {
+    [DataMember(Name = "version")] public string Version;
+    [DataMember(Name = "url")] public string Url;
+    [DataMember(Name = "sha256")] public string Sha256;
+    [DataMember(Name = "notes")] public string Notes;
+  }
 }
