@@ -22,6 +22,9 @@ namespace MonitorAlign
         const int SettleMs = 1500;
         // How long a check waits while the user is busy before looking again.
         const int BusyRetryMs = 2000;
+        // The background check: each check defers the next, so a changed set is seen even when no
+        // display-change event arrives.
+        const int WatchMs = 3000;
 
         readonly LayoutStore store;
         readonly IDisplayProvider displays;
@@ -160,6 +163,12 @@ namespace MonitorAlign
                 deferrer.Defer(BusyRetryMs, Check);
                 return;
             }
+            CheckSet();
+            deferrer.Defer(WatchMs, Check);
+        }
+
+        void CheckSet()
+        {
             var live = SafeLive();
             // Only another set of monitors is news; a rearrangement of the same set is the user's
             // own doing (or ours) and offers nothing.

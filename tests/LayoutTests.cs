@@ -30,7 +30,8 @@ namespace MonitorAlign.Tests
     sealed class HandDeferrer : IDeferrer
     {
         public Action Pending;
-        public void Defer(int ms, Action action) { Pending = action; }
+        public int Ms;
+        public void Defer(int ms, Action action) { Pending = action; Ms = ms; }
         public void Cancel() { Pending = null; }
         public void Run() { var a = Pending; Pending = null; a(); }
     }
@@ -211,12 +212,11 @@ namespace MonitorAlign.Tests
             r.Deferrer.Run();
             Assert.Equal("", r.TakeEvents());
 
-            // A set no layout fits closes the open card; the old set back is offered again.
+            // The background check, with no display-change call: a set no layout fits closes the
+            // open card; the old set back is offered again.
             r.Show(D1);
-            r.C.DisplayChanged();
             r.Deferrer.Run();
             r.Show(D1, D2Up);
-            r.C.DisplayChanged();
             r.Deferrer.Run();
             Assert.Equal("dismiss|offer Home", r.TakeEvents());
 
@@ -236,11 +236,12 @@ namespace MonitorAlign.Tests
             r.C.LaunchCheck();
             r.Deferrer.Run();
             Assert.Equal("", r.TakeEvents());
+            Assert.Equal(2000, r.Deferrer.Ms);
 
             r.Busy = false;
             r.Deferrer.Run();
             Assert.Equal("offer Home", r.TakeEvents());
-            Assert.Null(r.Deferrer.Pending);
+            Assert.Equal(3000, r.Deferrer.Ms);   // the next background check
         }
 
         [Theory]
