@@ -20,6 +20,8 @@ namespace MonitorAlign {
   internal sealed class AlignMode {
     private readonly List<OverlayForm> forms = new List<OverlayForm>();
     private Pick first;
+    // The short wait between the second pick and the apply; any later click or Stop cancels it.
+    private Timer pending;
 
     public event Action<Pick, Pick> Picked;
     public event Action ActiveChanged;
@@ -60,6 +62,7 @@ namespace MonitorAlign {
       // Read before clearing so ActiveChanged fires only when the mode really ends; Stop on an
       // idle mode stays silent.
       bool was = forms.Count > 0;
+      if (pending != null) { pending.Dispose(); pending = null; }
       foreach (OverlayForm f in forms) { f.Close(); f.Dispose(); }
       forms.Clear(); first = null;
       if (was && ActiveChanged != null) ActiveChanged();
@@ -67,6 +70,7 @@ namespace MonitorAlign {
 
     private void OnClick(OverlayForm f, Pt p) {
       Display d = f.Disp;
+      if (pending != null) { pending.Dispose(); pending = null; }
       // A click on the screen that already holds the first pick re-picks rather than completing;
       // only the other screen completes.
       if (first != null && first.Disp.DeviceName != d.DeviceName) {
@@ -79,9 +83,10 @@ namespace MonitorAlign {
         f.Mark(second.Edge);
         // The user needs to see both picks side by side before the apply runs.
         Pick a = first;
-        Timer t = new Timer { Interval = 250 };
-        // One-shot timer, disposed in its own tick. Stop runs before Picked, so the overlays are
-        // gone and IsActive is false when the layout changes.
+        Timer t = pending = new Timer { Interval = 250 };
+        // One-shot timer, disposed in its own tick unless a later click or Stop disposes it first,
+        // so only the last pick is applied, at most once. Stop runs before Picked, so the overlays
+        // are gone and IsActive is false when the layout changes.
         t.Tick += delegate { t.Stop(); t.Dispose(); Stop(); if (Picked != null) Picked(a, second); };
         t.Start();
       } else {

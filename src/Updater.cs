@@ -102,11 +102,12 @@ namespace MonitorAlign {
 
             string msg = L.T("새 버전 " + e.Version + "이 있어요. 지금 업데이트할까요?", "Version " + e.Version + " is available. Update now?");
             if (!string.IsNullOrEmpty(e.Notes)) msg += "\n\n" + e.Notes;
-            var r = MessageBox.Show(msg, L.T("MonitorAlign 업데이트", "MonitorAlign Update"), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (r != DialogResult.Yes) { Log.Write("update declined"); return; }
-
-            // Set again before the download so an automatic check cannot start meanwhile.
+            // Set again before the prompt so no other check can start while it is open or while
+            // the download runs.
             busy = true;
+            var r = MessageBox.Show(msg, L.T("MonitorAlign 업데이트", "MonitorAlign Update"), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            if (r != DialogResult.Yes) { busy = false; Log.Write("update declined"); return; }
+
             Task.Run(() => {
                 string script = null;
                 string error = null;
