@@ -28,15 +28,15 @@ namespace MonitorAlign {
       Side side = a.Edge.Side;
       Pt bNew = Geometry.Connect(side, a.Edge.Pos, b.Edge.Pos, A.Bounds, B.Bounds, 40);
       // The primary stays where it is; whichever of the two is not primary is moved.
-      Display movePrim = B.Primary ? A : B;
+      Display moved = B.Primary ? A : B;
       Pt newOrigin = B.Primary ? Geometry.InvertForPrimary(bNew, A.Bounds, B.Bounds) : bNew;
       // undo puts the moved screen back where it was
-      lastMoves = new List<OriginMove> { new OriginMove(movePrim.DeviceName, movePrim.Bounds.Origin) };
+      lastMoves = new List<OriginMove> { new OriginMove(moved.DeviceName, moved.Bounds.Origin) };
       // A null lastPrimary marks a single-screen undo, which Undo replays through SetOrigin on
       // lastMoves[0].
       lastPrimary = null;
-      int rc = Displays.SetOrigin(movePrim.DeviceName, newOrigin);
-      Log.Write("connect side=" + side + " aPos=" + a.Edge.Pos + " bPos=" + b.Edge.Pos + " n=" + bNew + " move " + movePrim.DeviceName + " " + movePrim.Bounds.Origin + " -> " + newOrigin + " rc=" + rc);
+      int rc = Displays.SetOrigin(moved.DeviceName, newOrigin);
+      Log.Write("connect side=" + side + " aPos=" + a.Edge.Pos + " bPos=" + b.Edge.Pos + " n=" + bNew + " move " + moved.DeviceName + " " + moved.Bounds.Origin + " -> " + newOrigin + " rc=" + rc);
       if (rc != Native.DISP_CHANGE_SUCCESSFUL) {
         // do NOT report success when the apply itself failed — a caller that treats this check
         // as done would leave the two monitors misaligned with nothing surfaced to the user

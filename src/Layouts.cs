@@ -289,19 +289,19 @@ namespace MonitorAlign
 
             // least displacement; among equals the main stays main
             Func<int[], double> cost = perm => {
-                var err = new double[n];
-                var e2 = new double[n];
+                var errX = new double[n];
+                var errY = new double[n];
                 double meanX = 0, meanY = 0;
                 for (int i = 0; i < n; i++) {
-                    err[i] = live[i].Bounds.X - targets[perm[i]].X;
-                    e2[i] = live[i].Bounds.Y - targets[perm[i]].Y;
-                    meanX += err[i]; meanY += e2[i];
+                    errX[i] = live[i].Bounds.X - targets[perm[i]].X;
+                    errY[i] = live[i].Bounds.Y - targets[perm[i]].Y;
+                    meanX += errX[i]; meanY += errY[i];
                 }
                 meanX /= n; meanY /= n;
                 double c = 0;
                 for (int i = 0; i < n; i++)
-                    c += Math.Sqrt((err[i] - meanX) * (err[i] - meanX) +
-                                   (e2[i] - meanY) * (e2[i] - meanY));
+                    c += Math.Sqrt((errX[i] - meanX) * (errX[i] - meanX) +
+                                   (errY[i] - meanY) * (errY[i] - meanY));
                 // Adding 1 for a main display that would change is small next to real pixel
                 // offsets, so it only decides between matchings that fit almost equally well.
                 if (liveMain >= 0 && perm[liveMain] != mainSlot) c += 1;

@@ -87,16 +87,16 @@ namespace MonitorAlign
             bodyFont = new Font("Malgun Gothic", 12f * s, FontStyle.Regular, GraphicsUnit.Pixel);
             uiFont = new Font("Malgun Gothic", 12f * s, FontStyle.Regular, GraphicsUnit.Pixel);
 
-            int width = px(360), height = px(136), keepGap = px(28);
+            int width = px(360), height = px(136), buttonHeight = px(28);
             int goW = Math.Max(px(84), TextRenderer.MeasureText(goText, uiFont).Width + px(24));
             int laterW = Math.Max(px(84), TextRenderer.MeasureText(laterText, uiFont).Width + px(24));
             // The width grows until both buttons, the 56 px text indent and the margins fit. Long
             // translated button labels widen the card instead of overlapping.
             width = Math.Max(width, px(14) + laterW + px(6) + goW + px(14) + px(56));
             // The buttons are anchored to the bottom-right corner. Decline sits 6 px to the left
-            // of accept, and both are keepGap tall.
-            goRect = new Rectangle(width - px(14) - goW, height - px(12) - keepGap, goW, keepGap);
-            laterRect = new Rectangle(goRect.X - px(6) - laterW, goRect.Y, laterW, keepGap);
+            // of accept, and both are buttonHeight tall.
+            goRect = new Rectangle(width - px(14) - goW, height - px(12) - buttonHeight, goW, buttonHeight);
+            laterRect = new Rectangle(goRect.X - px(6) - laterW, goRect.Y, laterW, buttonHeight);
             iconRect = new Rectangle(px(14), px(14), px(32), px(32));
             titleRect = new Rectangle(px(56), px(13), width - px(70), px(18));
             bodyRect = new Rectangle(px(56), px(33), width - px(70), px(32));
