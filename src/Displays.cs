@@ -122,23 +122,23 @@ namespace MonitorAlign {
       // Active-only: an inactive target still has settings but draws nothing, and joining
       // one to an ACTIVE source is meaningless.
       uint np, nm;
-      if (Native.GetDisplayConfigBufferSizes((uint)Native.QDC_ONLY_ACTIVE_PATHS, out np, out nm) != Native.ERROR_SUCCESS) return map;
+      if (Native.GetDisplayConfigBufferSizes(Native.QDC_ONLY_ACTIVE_PATHS, out np, out nm) != Native.ERROR_SUCCESS) return map;
       Native.DISPLAYCONFIG_PATH_INFO[] paths = new Native.DISPLAYCONFIG_PATH_INFO[np];
       Native.DISPLAYCONFIG_MODE_INFO[] modes = new Native.DISPLAYCONFIG_MODE_INFO[nm];
       // QueryDisplayConfig can lower np and nm by ref, so the loop runs over the count it
       // returned, not the buffer length.
-      if (Native.QueryDisplayConfig((uint)Native.QDC_ONLY_ACTIVE_PATHS, ref np, paths, ref nm, modes, IntPtr.Zero) != Native.ERROR_SUCCESS) return map;
-      for (int i = 0; i < (int)np; i++) {
+      if (Native.QueryDisplayConfig(Native.QDC_ONLY_ACTIVE_PATHS, ref np, paths, ref nm, modes, IntPtr.Zero) != Native.ERROR_SUCCESS) return map;
+      for (int i = 0; i < np; i++) {
         Native.DISPLAYCONFIG_PATH_INFO p = paths[i];
         Native.DISPLAYCONFIG_SOURCE_DEVICE_NAME sd = new Native.DISPLAYCONFIG_SOURCE_DEVICE_NAME();
-        sd.header.type = (uint)Native.DISPLAYCONFIG_DEVICE_INFO_GET_SOURCE_NAME;
+        sd.header.type = Native.DISPLAYCONFIG_DEVICE_INFO_GET_SOURCE_NAME;
         sd.header.size = (uint)Marshal.SizeOf(typeof(Native.DISPLAYCONFIG_SOURCE_DEVICE_NAME));
         sd.header.adapterId = p.sourceInfo.adapterId;
         sd.header.id = p.sourceInfo.id;
         // A path whose source name can't be read is skipped, since that name is the only join key.
         if (Native.DisplayConfigGetDeviceInfo(ref sd) != Native.ERROR_SUCCESS) continue;
         Native.DISPLAYCONFIG_TARGET_DEVICE_NAME td = new Native.DISPLAYCONFIG_TARGET_DEVICE_NAME();
-        td.header.type = (uint)Native.DISPLAYCONFIG_DEVICE_INFO_GET_TARGET_NAME;
+        td.header.type = Native.DISPLAYCONFIG_DEVICE_INFO_GET_TARGET_NAME;
         td.header.size = (uint)Marshal.SizeOf(typeof(Native.DISPLAYCONFIG_TARGET_DEVICE_NAME));
         td.header.adapterId = p.targetInfo.adapterId;
         td.header.id = p.targetInfo.id;

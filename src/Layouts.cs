@@ -121,7 +121,7 @@ namespace MonitorAlign
             return new DisplayIdent {
                 // EDID first, the display configuration's values as fallback
                 Vendor = e != null ? e.Vendor : VendorFromDisplayConfig(dcManufacturer),
-                Model = e != null ? e.Product : (uint)dcProduct,
+                Model = e != null ? e.Product : dcProduct,
                 SerialNumber = e != null ? UsableSerialNumber(e.Serial) : null,
                 SerialString = UsableSerialString(e != null ? e.Alnum : null)
                                ?? UsableSerialString(fallbackSerial),

@@ -15,7 +15,7 @@ namespace MonitorAlign
         /// Any registry failure reads as "not set", so every getter falls back to its default
         /// instead of throwing.
         /// </summary>
-        static object Get(string name) { try { using (var k = Registry.CurrentUser.OpenSubKey(KeyPath)) return k == null ? (object)null : k.GetValue(name); } catch { return null; } }
+        static object Get(string name) { try { using (var k = Registry.CurrentUser.OpenSubKey(KeyPath)) return k == null ? null : k.GetValue(name); } catch { return null; } }
         /// <summary>
         /// Write failures are logged and swallowed; the setting silently keeps its old value.
         /// </summary>
