@@ -10,7 +10,7 @@ namespace MonitorAlign.Tests
     {
         static readonly Rect A = new Rect(0, 0, 1920, 1080);
 
-        // The align job as AlignMode and Engine join Geometry: first click near A's side edge,
+        // Aligning as AlignMode and Engine join Geometry: first click near A's side edge,
         // second click anywhere on B, then the move (of B, or of A when B is the primary) and the warp.
         [Theory]
         [InlineData(Side.Right, 1910, 300, 2000, 500, 2600, 700, false)]

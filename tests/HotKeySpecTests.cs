@@ -34,7 +34,7 @@ namespace MonitorAlign.Tests
             Assert.Same(HotKeySpec.DefaultUndo, HotKeySpec.Parse(text, HotKeySpec.DefaultUndo));
         }
 
-        // Job 4: a layout shortcut is kept in the settings and cleared from them
+        // A layout shortcut is kept in the settings and cleared from them
         [Fact]
         public void LayoutShortcutIsKeptAndCleared()
         {

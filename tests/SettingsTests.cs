@@ -4,7 +4,7 @@ namespace MonitorAlign.Tests
 {
     public class SettingsTests
     {
-        // Job 12: the menu item toggles the Run entry for this exe and reads its state back
+        // The menu item toggles the Run entry for this exe and reads its state back
         [Fact]
         public void StartWithWindowsTogglesTheRunEntry()
         {
